@@ -70,6 +70,10 @@ namespace DP
                         continue;
                     }
                 }
+                foreach (Process process in processes)
+                {
+                    process.Dispose();
+                }
                 Thread.Sleep(3000); // Intervalo para verificar os processos novamente
             }
         }
@@ -91,7 +95,10 @@ namespace DP
                 Process[] gameProcesses = Process.GetProcessesByName("game");
                 foreach (Process gameProcess in gameProcesses)
                 {
-                    gameProcess.Kill();
+                    using (gameProcess)
+                    {
+                        gameProcess.Kill();
+                    }
                 }
             }
             catch (Exception ex)
